@@ -71,7 +71,7 @@ namespace GALREVAN.BasePartner.ImportExportExcelBusiness
         public async Task<ResPartnerImportResult> ImportExcel(Guid applicationId, IFormFile file, string path, string type, RequestUser actor)
         {
             var rows = ReadCsv(file);
-            var errors = rows.Where(row => row.Errors != "").Select(row => "Row " + (rows.IndexOf(row) + 1) + ": " + row.Errors).ToList();
+            var errors = rows.Select((row, index) => row.Errors == "" ? null : "Row " + (index + 1) + ": " + row.Errors).Where(error => error != null).ToList();
             if (errors.Count > 0)
             {
                 throw new Exception(string.Join(" ", errors));

@@ -74,7 +74,7 @@ namespace GALREVAN.Framework.Hangfire.Apis
         {
             var job = JobStorage.Current.GetMonitoringApi().JobDetails(id) ?? throw new Exception("Job " + id + " was not found.");
             var filePath = Path.Combine("jobs", "exports", appId.ToString(), fileName);
-            var exists = fileName != "" && System.IO.File.Exists(MapPath(filePath));
+            var exists = fileName != "" && System.IO.File.Exists(Path.Combine(_hostEnvironment.ContentRootPath, filePath));
             return new JobResponse { JobId = id, State = job.History[0].StateName, FilePath = exists ? filePath : null };
         }
 
