@@ -32,8 +32,7 @@ namespace GALREVAN.ResPartnersImportExport.Apis.Controllers
         private readonly IHostEnvironment _hostEnvironment;
         private readonly IBroadcaster<ResPartnerEntity> _resPartnerBoastcaster;
         /// <summary>
-        /// Prefix of the JSON export file name; GetJobInfo relies on the same value to locate
-        /// export results.
+        /// Prefix of the JSON export file name.
         /// </summary>
         private readonly string ObjectName = "respartners";
 
@@ -220,10 +219,8 @@ namespace GALREVAN.ResPartnersImportExport.Apis.Controllers
                 // "import", passes an empty name.
                 if (actionName == "export")
                 {
-                    // Rebuilds the export name the same way as ExportLayoutJson, so status is only
-                    // found when it is polled on the same local date as the export was queued.
-                    string text = DateTime.Now.ToString("yyyyMMdd");
-                    fileName = ObjectName + "_" + text + ".json";
+                    // Read from the queued job, so a later date still finds it.
+                    fileName = JobStorage.Current.GetMonitoringApi().JobDetails(id)?.Job?.Args[2] as string;
                 }
 
                 return BuildJobResponse(appId, id, fileName);

@@ -84,12 +84,17 @@ namespace GALREVAN.ResPartnersImportExport.Tests
         [Fact]
         public async Task JsonImportAndExportRunAsJobs()
         {
+            Environment.SetEnvironmentVariable("TZ", "Etc/GMT+12");
+            TimeZoneInfo.ClearCachedData();
             await WaitForJob("import", await Post("vendor/json/import", "[{\"name\":\"Dan\"}]"));
             Assert.Equal("200 " + Header + "Dan,,\r\n", await ExportCsv("{\"type\":\"vendor\"}"));
             var filePath = (await WaitForJob("export", await Send("vendor/json/export", new StringContent("")))).GetProperty("filePath").GetString();
             Assert.Contains("\"name\":\"Dan\"", File.ReadAllText(Path.Combine(((IHostEnvironment)_factory.Services.GetService(typeof(IHostEnvironment))).ContentRootPath, filePath)));
             Assert.StartsWith("400 ", await Send("vendor/json/export", new StringContent("")));
-            Assert.StartsWith("200 ", await Send("vendor/json/export?force=true", new StringContent("")));
+            var forced = await Send("vendor/json/export?force=true", new StringContent(""));
+            Environment.SetEnvironmentVariable("TZ", "Etc/GMT-14");
+            TimeZoneInfo.ClearCachedData();
+            Assert.Equal(filePath, (await WaitForJob("export", forced)).GetProperty("filePath").GetString());
         }
     }
 }
