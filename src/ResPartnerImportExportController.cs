@@ -30,7 +30,7 @@ namespace GALREVAN.ResPartnersImportExport.Apis.Controllers
         private readonly IResPartnerImportExportExcelService _respartnerImportExportService;
         private readonly ILoggingService _loggingService;
         private readonly IHostEnvironment _hostEnvironment;
-        private readonly IBroadcaster<ResPartnerEntity> _resPartnerBoastcaster;
+        private readonly IBroadcaster<ResPartnerEntity> _resPartnerBroadcaster;
         /// <summary>
         /// Prefix of the JSON export file name.
         /// </summary>
@@ -38,7 +38,7 @@ namespace GALREVAN.ResPartnersImportExport.Apis.Controllers
 
         public ResPartnerImportExportController(IResPartnerService resPartnerService, 
             IResPartnerImportExportExcelService respartnerImportExportService,
-            IBroadcaster<ResPartnerEntity> resPartnerBoastcaster,
+            IBroadcaster<ResPartnerEntity> resPartnerBroadcaster,
             ILoggingService loggingService,
             IHostEnvironment hostEnvironment,
             IHttpRequestHelper httpRequestHelper,
@@ -47,7 +47,7 @@ namespace GALREVAN.ResPartnersImportExport.Apis.Controllers
             _resPartnerService = resPartnerService;
             _respartnerImportExportService = respartnerImportExportService;
             _hostEnvironment = hostEnvironment;
-            _resPartnerBoastcaster = resPartnerBoastcaster;
+            _resPartnerBroadcaster = resPartnerBroadcaster;
             _loggingService = loggingService;
         }
 
@@ -111,7 +111,7 @@ namespace GALREVAN.ResPartnersImportExport.Apis.Controllers
                 // Broadcast runs after the import returns, so clients are only told about partners
                 // that the import call produced, and a failed import throws before any signal is
                 // sent.
-                await _resPartnerBoastcaster.BoardcastToEveryone(appId, SignalActionEnum.ImportList, res.ResPartners);
+                await _resPartnerBroadcaster.BroadcastToEveryone(appId, SignalActionEnum.ImportList, res.ResPartners);
                 return res;
             });
 

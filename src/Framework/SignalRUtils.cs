@@ -17,7 +17,7 @@ namespace GALREVAN.Framework.SignalRUtils
 
     public interface IBroadcaster<T>
     {
-        Task BoardcastToEveryone(Guid applicationId, SignalActionEnum action, List<T> list);
+        Task BroadcastToEveryone(Guid applicationId, SignalActionEnum action, List<T> list);
     }
 
     public class Broadcaster<T> : IBroadcaster<T>
@@ -29,7 +29,7 @@ namespace GALREVAN.Framework.SignalRUtils
             _hubContext = hubContext;
         }
 
-        public Task BoardcastToEveryone(Guid applicationId, SignalActionEnum action, List<T> list)
+        public Task BroadcastToEveryone(Guid applicationId, SignalActionEnum action, List<T> list)
         {
             return _hubContext.Clients.All.SendAsync(action.ToString(), applicationId, list);
         }
