@@ -52,7 +52,7 @@ namespace GALREVAN.ResPartnersImportExport.Apis.Controllers
         }
 
         [HttpPost("export-file")]
-        public async Task<IActionResult> GetListStatisticalByType(Guid applicationId, ResPartnerQueryModel queryString)
+        public async Task<IActionResult> ExportExcel(Guid applicationId, ResPartnerQueryModel queryString)
         {
             var returnValues = await ExecuteFunction(async (user, applicationId) =>
             {
@@ -159,7 +159,7 @@ namespace GALREVAN.ResPartnersImportExport.Apis.Controllers
 
         [HttpPost("{type}/json/import")]
         [ProducesResponseType(typeof(ResponseObject<JobResponse>), 200)]
-        public async Task<IActionResult> ImportNavigationJson([FromRoute] string type, [FromForm] RespartnerJsonImportRequestModel model)
+        public async Task<IActionResult> ImportJson([FromRoute] string type, [FromForm] RespartnerJsonImportRequestModel model)
         {
             var returnValues = await ExecuteFunction(async (user, applicationId) =>
             {
@@ -181,7 +181,7 @@ namespace GALREVAN.ResPartnersImportExport.Apis.Controllers
 
         [HttpPost("{type}/json/export")]
         [ProducesResponseType(typeof(ResponseObject<JobResponse>), 200)]
-        public async Task<IActionResult> ExportLayoutJson([FromRoute] string type, [FromQuery] bool force)
+        public async Task<IActionResult> ExportJson([FromRoute] string type, [FromQuery] bool force)
         {
             var returnValues = await ExecuteFunction(async (user, applicationId) =>
             {
