@@ -123,7 +123,6 @@ namespace GALREVAN.ResPartnersImportExport.Apis.Controllers
         {
             var returnValues = await ExecuteFunction(async (user, applicationId) =>
             {
-                var filepath = "KiemTra_" + model.File.FileName;
                 // GetResultValidate returns a result object rather than a file, so this endpoint
                 // answers with the validation details directly.
                 var result = await _respartnerImportExportService.GetResultValidate(applicationId ?? user.ApplicationId, model.File, model.Type);
@@ -190,8 +189,7 @@ namespace GALREVAN.ResPartnersImportExport.Apis.Controllers
                 // The file name uses the server's local date, so 23:59 and 00:01 requests give
                 // different names, e.g. respartners_20240101.json versus
                 // respartners_20240102.json.
-                string text = DateTime.Now.ToString("yyyyMMdd");
-                string fileName = ObjectName + "_" + text + ".json";
+                string fileName = ObjectName + "_" + DateTime.Now.ToString("yyyyMMdd") + ".json";
 
                 // force is passed on to the job base helper, which decides how an existing export
                 // file for the same name is treated.
